@@ -39,8 +39,8 @@ namespace Tests
         public void Print_sends_one_label_per_item_with_rows_for_used_entries_only()
         {
             IPrinter printer = new TTP_Printer();
-            Assert.True(printer.PrinterSetting(NewSettings()));
             long from = Mark();
+            Assert.True(printer.PrinterSetting(NewSettings()));
             Assert.True(printer.Print(Labels("A-0001", "A-0002")));
 
             string label = "CLS\r\n" +
@@ -50,7 +50,7 @@ namespace Tests
                 "TEXT 16, 172, \"K\",0,1,1,\"수량\"\r\nTEXT 128, 172, \"K\",0,1,1,\"100\"\r\n" +
                 "BOX 8,240,464,312,2\r\n" +
                 "BARCODE 40,244,\"128\",40,2,0,2,2,\"A-0001\"\r\nPRINT 1,1\r\n";
-            string expected = label + label.Replace("A-0001", "A-0002");
+            string expected = SetupBlock + label + label.Replace("A-0001", "A-0002");
             Assert.Equal(expected, Text(Received(from, b => b.Length >= Cp949.GetByteCount(expected))));
         }
 
