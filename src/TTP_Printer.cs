@@ -55,6 +55,8 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             catch (Exception ex)
             {
                 Trace.TraceError("TTP_Printer.Print() : " + ex.Message);
+                if (_barcodePrint != null)
+                    _barcodePrint.Close();
                 return false;
             }
 
@@ -103,6 +105,8 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             catch (Exception ex)
             {
                 Trace.TraceError("TTP_Printer.Settings() : " + ex.Message);
+                if (_barcodePrint != null)
+                    _barcodePrint.Close();
                 return false;
             }
 
@@ -139,6 +143,7 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             catch (Exception ex)
             {
                 Trace.TraceError("TTP_Printer.CmdFileSave() : " + ex.Message);
+                throw;
             }
 
 
@@ -318,7 +323,7 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             try
             {
                 // A failed open is reported through Msg rather than thrown, so callers carry on
-                // and later writes are ignored by Write.
+                // and the next Write throws.
                 serialPort.Open();
             }
             catch(Exception ex)
@@ -345,7 +350,8 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
                 }
                 catch
                 {
-                    // Write 오류서 무시 함. 
+                    // A failed write is passed on, so the caller can tell that nothing was sent.
+                    throw;
                 }
             }
         }
@@ -755,8 +761,7 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
                     sp.Read(receiveCharTemp, 0, receiveCharTemp.Length);
 
                     Encoding encoding = Encoding.GetEncoding(949);
-                    // Received text is appended and never cleared, so each event passes on
-                    // everything received since the object was created.
+                    // Received text is appended until the burst ends, then passed on and cleared.
                     ReceiveString = ReceiveString + encoding.GetString(receiveCharTemp);
 
                     // This pause lets the rest of a reply arrive, so the handler fires once per
@@ -767,6 +772,7 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
                     if (sp.BytesToRead == 0)
                     {
                         FireReceiveHandler(ReceiveString);
+                        ReceiveString = string.Empty;
                     }
                 }
                 catch(Exception ex)

@@ -94,13 +94,17 @@ namespace Tests
 
         #region; rules and error paths
         [Fact]
-        public void Without_a_port_name_or_settings_nothing_is_printed()
+        public void Without_a_port_that_opens_or_settings_nothing_is_printed()
         {
             IPrinter printer = new TTP_Printer();
             Assert.False(printer.Print(Labels("A-0001")));
 
             PrinterSettings settings = NewSettings();
             settings.connect.source = string.Empty;
+            Assert.False(printer.PrinterSetting(settings));
+            Assert.False(printer.Print(Labels("A-0001")));
+
+            settings.connect.source = Port + ".missing";
             Assert.False(printer.PrinterSetting(settings));
             Assert.False(printer.Print(Labels("A-0001")));
         }
