@@ -341,18 +341,10 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             // never overlap.
             lock (this)
             {
-                try
-                {
-                    serialPort.Write(sendBuffer, 0, sendBuffer.Length);
-                    // This pause gives the printer time between commands, and it adds 50 ms to
-                    // every Write.
-                    Thread.Sleep(50);
-                }
-                catch
-                {
-                    // A failed write is passed on, so the caller can tell that nothing was sent.
-                    throw;
-                }
+                serialPort.Write(sendBuffer, 0, sendBuffer.Length);
+                // This pause gives the printer time between commands, and it adds 50 ms to
+                // every Write.
+                Thread.Sleep(50);
             }
         }
         #endregion
