@@ -516,7 +516,7 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
                 pBG.AppendFormat("BARCODE {0},{1},{2},{3},0,0,{4},{5}\r\n",
                 xPos, YStart + 4, 
                 Q34(strBar), 
-                (_settings.barcode.BarHeight * 8) + 32, 
+                barcodeYlength, 
                 GetRatio(strBar), 
                 Q34(barcode));
             }
