@@ -186,8 +186,6 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
                 Pro.Start();
 
                 StreamWriter sIn = Pro.StandardInput;
-                StreamReader sOut = Pro.StandardOutput;
-                StreamReader sErr = Pro.StandardError;
                 sIn.AutoFlush = true;
 
                 // Send the command file to the printer
@@ -368,11 +366,10 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             pSG.AppendFormat("REFERENCE {0},{1}\r\n", 0, 0);
             pSG.AppendFormat("SHIFT {0}\r\n", 0);
 
-            byte[] setbyteData = new byte[pSG.Length];
             // Code page 949 lets Korean item names and values reach the printer as multibyte text.
             // On .NET Framework this code page is available without registering a provider.
             Encoding encoding = Encoding.GetEncoding(949);
-            setbyteData = encoding.GetBytes(pSG.ToString());
+            byte[] setbyteData = encoding.GetBytes(pSG.ToString());
             Write(setbyteData);
         }
 
@@ -524,9 +521,8 @@ namespace Torbebex.Prinevik.AMS.Common.IPrinter
             // print
             pBG.AppendFormat("PRINT 1,1\r\n");
 
-            byte[] byteData = new byte[pBG.Length];
             Encoding encoding = Encoding.GetEncoding(949);
-            byteData = encoding.GetBytes(pBG.ToString());
+            byte[] byteData = encoding.GetBytes(pBG.ToString());
             Write(byteData);
         }
 
